@@ -12,6 +12,28 @@ using BkLogger;
 
 namespace QuameRo 
 {
+    /// <summary>
+    /// The module that runs on the tester; NONE and None are one value, "nothing running".
+    /// </summary>
+    public enum ELTENIA100A_MODULE
+    {
+        NONE,
+        None = NONE,
+        WLAN_TX,
+        WLAN_RX,
+        CW,
+        BT_TX,
+        BT_RX,
+        BLE_TX,
+        AP_ON,
+        STA_ON,
+        BT_STA
+    }
+
+    public enum UiStatus { Idle, Connected, Busy }
+
+    public enum WLAN_MODE { None, SG_MODE, NETWORK_MODE }
+
     class WlanTxValue
     {
         public int BandIdx;
@@ -115,6 +137,48 @@ namespace QuameRo
         }
 
         public string TxPower
+        {
+            get;
+            set;
+        }
+    }
+
+    /// <summary>
+    /// One access point found by a WLAN scan.
+    /// </summary>
+    class APItem
+    {
+        public int Num
+        {
+            get;
+            set;
+        }
+
+        public string SSID
+        {
+            get;
+            set;
+        }
+
+        public string Addr
+        {
+            get;
+            set;
+        }
+
+        public string Channel
+        {
+            get;
+            set;
+        }
+
+        public string Rate
+        {
+            get;
+            set;
+        }
+
+        public string Bars
         {
             get;
             set;
