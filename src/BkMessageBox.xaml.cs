@@ -98,7 +98,7 @@ namespace QuameRo
 
         /// <summary>
         /// Maps the icon kind to a relative resource path, then loads it as a bitmap; the Error
-        /// kind uses the warning image.
+        /// kind uses the warning image, and None leaves the image empty.
         /// </summary>
         private void SetImage(MessageBoxImage image)
         {
@@ -116,7 +116,7 @@ namespace QuameRo
                     path = string.Format("../../Resources/warning_px128.png");
                     break;
                 default:
-                    break;
+                    return;
             }
 
             Uri uri = new Uri(path, UriKind.RelativeOrAbsolute);

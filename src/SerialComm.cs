@@ -3,7 +3,7 @@
  * handshake, and offers text and binary send and receive. Connect must succeed first. Some calls
  * check IsOpen and return false or null when the port is closed, while the raw read, byte send,
  * receive and query methods use the port directly. Replies are gathered in one of two ways: by
- * polling in short sleeps, with the passes counted against ReadTimeout, or byte by byte until an
+ * polling in short sleeps, with the time slept counted against ReadTimeout, or byte by byte until an
  * ETX marker arrives. SendToRelay wraps text between the same STX and ETX bytes that ReceiveETX
  * looks for.
  */
@@ -150,14 +150,14 @@ namespace QuameRo
         }
 
         /// <summary>
-        /// Sends cmd, waits 300 ms, then polls ReadExisting every 50 ms until the trimmed text ends
-        /// with Exp. Each pass returns only what arrived since the previous pass, so recv holds the
-        /// latest chunk rather than the whole reply. The pass counter is compared with ReadTimeout,
-        /// so with a ReadTimeout of 1000 the loop may run about 1001 passes of at least 50 ms each.
+        /// Sends cmd, waits 300 ms, then polls ReadExisting every 50 ms, gathering the reply, until
+        /// the trimmed reply ends with Exp; recv then holds the whole reply and the result is true.
+        /// After about ReadTimeout ms of polling without a match the result is false.
         /// </summary>
         public bool SerialQuery(string cmd, string Exp, ref string recv)
         {
             int nTimeout = 0;
+            string reply = "";
 
             recv = "";
             serialPort.Write(cmd);
@@ -172,12 +172,9 @@ namespace QuameRo
                 Thread.Sleep(50);
                 try
                 {
-                    recv = serialPort.ReadExisting();
-                    recv = recv.TrimEnd(); // trim \r \n
-                    // Only the last character is compared, so a one-character Exp such as ">"
-                    // matches "OK\r\n>" after trimming, and an Exp longer than one character never
-                    // matches.
-                    if( recv != "" && recv.Substring(recv.Length-1) == Exp )
+                    reply += serialPort.ReadExisting();
+                    recv = reply.TrimEnd(); // trim \r \n
+                    if( recv != "" && recv.EndsWith(Exp) )
                         break;
                 }
                 catch (TimeoutException)
@@ -191,17 +188,17 @@ namespace QuameRo
                     return false;
                 }
 
-                nTimeout++;
+                nTimeout += 50;
                 string tmp = string.Format("read delay count : {0}", nTimeout);
             }
             Logger.Instance.Debug(" >> " + recv);
 
-            return false;
+            return recv != "" && recv.EndsWith(Exp);
         }
 
         /// <summary>
         /// Reads NewLine-terminated lines and joins them, without their terminators, until an empty
-        /// line arrives. A timeout before that point replaces recv with "timeout!".
+        /// line arrives, then returns true. A timeout before that point replaces recv with "timeout!".
         /// </summary>
         public bool SerialQueryTest(string cmd, ref string recv)
         {
@@ -239,7 +236,7 @@ namespace QuameRo
             }
             Logger.Instance.Debug(" >> " + recv);
 
-            return false;
+            return true;
         }
 
         public void Send(byte[] buffer, int toSendLength)
@@ -324,7 +321,7 @@ namespace QuameRo
             {
                 if (nTimeout > serialPort.ReadTimeout)
                 {
-                    // When the pass count exceeds ReadTimeout, any bytes already copied stay in
+                    // When the time waited exceeds ReadTimeout ms, any bytes already copied stay in
                     // buffer, but -1 is returned.
                     readBytes = -1;
                     break;
@@ -360,7 +357,7 @@ namespace QuameRo
                     remainBytes -= read;
                 }
 
-                nTimeout++;
+                nTimeout += 10;
             }
 
             if (readBytes > 0)

@@ -948,11 +948,11 @@ namespace QuameRo.UI
     }
 
     /// <summary>
-    /// Saves every selection except the band index into txValue, so UserControl_Loaded can restore
-    /// it.
+    /// Saves every selection into txValue, so UserControl_Loaded can restore it.
     /// </summary>
     private void UserControl_Unloaded(object sender, RoutedEventArgs e)
     {
+      this.txValue.BandIdx = this.cmbBand.SelectedIndex;
       this.txValue.ProtocolIdx = this.cmbProto.SelectedIndex;
       this.txValue.BandwidthIdx = this.cmbBandwidth.SelectedIndex;
       this.txValue.ModIdx = this.cmbModulation.SelectedIndex;
