@@ -269,6 +269,23 @@ namespace QuameRo.UI
 
         private void btnSetTxPower_Click(object sender, RoutedEventArgs e)
         {
+            string recv_msg = "";
+            string msg;
+            string recv;
+
+            if (txtStaTxPower.Text == "")
+                return;
+
+            msg = "CONF:WLAN:POW " + txtStaTxPower.Text;
+            int nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            DisplayLog(msg);
+            if (nSendLen <= 0)
+            {
+                DisplayLog(recv_msg);
+                return;
+            }
+            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            DisplayLog(recv);
         }
 
         private void ConnectToAp()
