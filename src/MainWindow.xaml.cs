@@ -77,6 +77,7 @@ namespace QuameRo
                         gradBrush.GradientStops.Add(new GradientStop(Color.FromArgb(255, 157, 158, 158), 0.75));
                         gradBrush.GradientStops.Add(new GradientStop(Color.FromArgb(255, 215, 235, 250), 1));
                     }
+                    titleLabel.Background = gradBrush;
                 }));
         }
 
@@ -223,6 +224,8 @@ namespace QuameRo
             if (retVal <= 0)
             {
                 DisplayLog(error);
+                EnableButton(btnNetworkMode, wlanMode == WLAN_MODE.SG_MODE);
+                EnableButton(btnContinuousMode, wlanMode == WLAN_MODE.NETWORK_MODE);
                 return;
             }
 
@@ -231,6 +234,8 @@ namespace QuameRo
 
             if (retStr.Contains("ERR") == true)
             {
+                EnableButton(btnNetworkMode, wlanMode == WLAN_MODE.SG_MODE);
+                EnableButton(btnContinuousMode, wlanMode == WLAN_MODE.NETWORK_MODE);
                 return;
             }
 
@@ -269,6 +274,11 @@ namespace QuameRo
 
                 blink_timer.Stop();
                 SetProgress(blink_end, blink_end, false);
+            }
+            else
+            {
+                EnableButton(btnNetworkMode, wlanMode == WLAN_MODE.SG_MODE);
+                EnableButton(btnContinuousMode, wlanMode == WLAN_MODE.NETWORK_MODE);
             }
         }
 
@@ -582,6 +592,7 @@ namespace QuameRo
             {
                 return;
             }
+            bQueryProcessing = true;
 
             Task.Run(() => { QueryProc(cmd, addr, port); });
         }
@@ -592,6 +603,7 @@ namespace QuameRo
             if (cmd.Contains("SET:DEV:REST") == true)
             {
                 ExecAndRebootProc(addr, port, cmd);
+                bQueryProcessing = false;
             }
             else if (cmd.Contains("SET:DEV:IP ") == true)
             {
@@ -602,12 +614,14 @@ namespace QuameRo
                 if (sndRslt <= 0)
                 {
                     DisplayLog(error);
+                    bQueryProcessing = false;
                     return;
                 }
 
                 string retStr = socket.ReceiveString(ref error, 10);
                 scpiPanel.DisplayResult(retStr);
                 DisplayLog(retStr);
+                bQueryProcessing = false;
 
                 if (retStr == "OK")
                 {

@@ -18,6 +18,7 @@ namespace QuameRo
         {
             bSuccess = false;
             this.InitializeComponent();
+            WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
         }
 
         private void BtnLogin_Click(object sender, RoutedEventArgs e)
@@ -33,13 +34,12 @@ namespace QuameRo
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
             txtPassword.Focus();
         }
 
         private void txtPassword_KeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Return)
+            if (e.Key == System.Windows.Input.Key.Return && txtPassword.Password != "")
             {
                 Password = txtPassword.Password;
                 DialogResult = true;

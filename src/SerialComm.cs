@@ -246,9 +246,9 @@ namespace QuameRo
 
         /// <summary>
         /// Reads one byte at a time into a local buffer of numBytes bytes, recording where the
-        /// latest STX (0x02) was seen, until ETX (0x03) arrives, then copies the frame into recv.
-        /// It returns the number of bytes read including ETX, -1 on timeout or -2 on any other
-        /// error. For example, incoming bytes 02 41 03 stop with idx 2, fill recv with 02 41 03 and
+        /// latest STX (0x02) was seen, until ETX (0x03) arrives, then copies the frame, from STX to
+        /// ETX, into recv. It returns the frame's length, -1 on timeout or -2 on any other error.
+        /// For example, incoming bytes 55 02 41 03 stop with idx 3, fill recv with 02 41 03 and
         /// return 3.
         /// </summary>
         public int ReceiveETX(byte[] recv, int numBytes, ref string error)
@@ -267,7 +267,7 @@ namespace QuameRo
                     }
                     else if (buffer[idx] == 0x03)
                     {
-                        Array.Copy(buffer, stx, recv, 0, idx + 1);
+                        Array.Copy(buffer, stx, recv, 0, idx - stx + 1);
                         break;
                     }
 
@@ -293,13 +293,13 @@ namespace QuameRo
             if (idx > 0)
             {
                 StringBuilder sb = new StringBuilder();
-                for (int i = 0; i <= idx; i++)
+                for (int i = 0; i <= idx - stx; i++)
                 {
                     sb.Append(string.Format("{0}", recv[i]));
                 }
             }
 
-            return idx+1;
+            return idx - stx + 1;
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace QuameRo
                         // Capping the read at remainBytes keeps buffer from being written past
                         // numBytes and leaves the extra bytes in the port for the next read.
                         if (read > remainBytes) { read = remainBytes; }
-                        serialPort.Read(buffer, idx, read);
+                        read = serialPort.Read(buffer, idx, read);
                         idx += read;
                     }
                 }

@@ -82,11 +82,12 @@ public class SerialCommTests : IDisposable
     }
 
     [Fact]
-    public void RelayFrameIsReadBackByReceiveEtx()
+    public void RelayFrameIsReadBackByReceiveEtxPastAStrayByte()
     {
         var other = new SerialComm();
         string error = "";
         Assert.True(other.Connect($"{dir}/b", 9600, ref error));
+        port.Send(new byte[] { 0x55 }, 1);
         port.SendToRelay("RELAY 3 ON");
         var frame = new byte[32];
         Assert.Equal(12, other.ReceiveETX(frame, frame.Length, ref error));
