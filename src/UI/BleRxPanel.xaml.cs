@@ -163,11 +163,18 @@ namespace QuameRo.UI
             if (nSendLen <= 0)
             {
                 DisplayLog(msg);
+                EnableButton(BtnBleRxMeasure, true);
                 return;
             }
 
             resMsg = mainWindow.RecvSCPI(ref msg, 10);
             DisplayLog(resMsg);
+            if (resMsg.Contains("ERR"))
+            {
+                ShowResult(lblResult, resMsg, false);
+                EnableButton(BtnBleRxMeasure, true);
+                return;
+            }
 
             System.Threading.Thread.Sleep(duration*1000);
 
@@ -178,6 +185,7 @@ namespace QuameRo.UI
             if (nSendLen <= 0)
             {
                 DisplayLog(msg);
+                EnableButton(BtnBleRxMeasure, true);
                 return;
             }
 

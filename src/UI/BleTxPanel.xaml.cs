@@ -212,8 +212,8 @@ namespace QuameRo.UI
                 EnableButton(BtnBleTxStart, true);
                 EnableButton(BtnBleTxStop, false);
                 ShowResult(lblResult, "BLE Stopped.");
+                mainWindow.SetCurrentRunningModule(ELTENIA100A_MODULE.None);
             }
-            mainWindow.SetCurrentRunningModule(ELTENIA100A_MODULE.None);
         }
 
         public void OnDisconnect()
@@ -228,6 +228,7 @@ namespace QuameRo.UI
                 if (nSendLen <= 0)
                 {
                     DisplayLog(msg);
+                    return;
                 }
 
                 string resMsg = mainWindow.RecvSCPI(ref msg, 10);

@@ -126,7 +126,12 @@ namespace QuameRo.UI
             }
 
             string BDAddr = txtBtRxAddr.Text;
-            int duration = int.Parse(txtBtRxDuration.Text);
+            int duration;
+            if (!int.TryParse(txtBtRxDuration.Text, out duration))
+            {
+                DisplayLog("Invalid duration!");
+                return;
+            }
             string type = "";
 
             if(cmbBtRxPktType.SelectedIndex==0)
@@ -176,6 +181,7 @@ namespace QuameRo.UI
             if (nSendLen <= 0)
             {
                 DisplayLog(msg);
+                EnableButton(BtnBtRxMeasure, true);
                 return;
             }
 
@@ -189,6 +195,7 @@ namespace QuameRo.UI
             if (nSendLen <= 0)
             {
                 DisplayLog(msg);
+                EnableButton(BtnBtRxMeasure, true);
                 return;
             }
 
@@ -201,6 +208,7 @@ namespace QuameRo.UI
             if (nSendLen <= 0)
             {
                 DisplayLog(msg);
+                EnableButton(BtnBtRxMeasure, true);
                 return;
             }
 
@@ -214,6 +222,7 @@ namespace QuameRo.UI
             if (nSendLen <= 0)
             {
                 DisplayLog(msg);
+                EnableButton(BtnBtRxMeasure, true);
                 return;
             }
 
@@ -227,6 +236,7 @@ namespace QuameRo.UI
             if (nSendLen <= 0)
             {
                 DisplayLog(msg);
+                EnableButton(BtnBtRxMeasure, true);
                 return;
             }
 

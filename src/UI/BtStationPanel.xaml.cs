@@ -125,6 +125,7 @@ namespace QuameRo.UI
         {
             blink_count = 0;
             blink_timer.Interval = TimeSpan.FromMilliseconds(500);
+            blink_timer.Tick -= new System.EventHandler(timer_Tick);
             blink_timer.Tick += new System.EventHandler(timer_Tick);
 
             if (mainWindow != null)
@@ -181,6 +182,8 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                blink_timer.Stop();
+                mainWindow.SetProgress(blink_end, blink_end, false);
                 return;
             }
 
@@ -193,6 +196,8 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                blink_timer.Stop();
+                mainWindow.SetProgress(blink_end, blink_end, false);
                 return;
             }
 
@@ -207,6 +212,8 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                blink_timer.Stop();
+                mainWindow.SetProgress(blink_end, blink_end, false);
                 return;
             }
 
@@ -293,6 +300,10 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                EnableButton(btnBTConnect, true);
+                blink_timer.Stop();
+                mainWindow.SetProgress(blink_end, blink_end, false);
+                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(delegate () { mainWindow.tabScpi.IsEnabled = true; }));
                 return;
             }
 
@@ -305,6 +316,10 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                EnableButton(btnBTConnect, true);
+                blink_timer.Stop();
+                mainWindow.SetProgress(blink_end, blink_end, false);
+                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(delegate () { mainWindow.tabScpi.IsEnabled = true; }));
                 return;
             }
 
@@ -333,6 +348,10 @@ namespace QuameRo.UI
                     if (nRtn <= 0)
                     {
                         DisplayLog(ret);
+                        EnableButton(btnBTDisconnect, true);
+                        blink_timer.Stop();
+                        mainWindow.SetProgress(blink_end, blink_end, false);
+                        this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(delegate () { mainWindow.tabScpi.IsEnabled = true; }));
                         return;
                     }
 

@@ -172,6 +172,7 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                EnableButton(BtnBtTxStart, true);
                 return;
             }
 
@@ -179,6 +180,8 @@ namespace QuameRo.UI
             DisplayLog(rsp);
             if (rsp.Contains("ERR"))
             {
+                ShowResult(lblResult, rsp, false);
+                EnableButton(BtnBtTxStart, true);
                 return;
             }
 
@@ -190,11 +193,18 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                EnableButton(BtnBtTxStart, true);
                 return;
             }
 
             rsp = mainWindow.RecvSCPI(ref ret);
             DisplayLog(rsp);
+            if (rsp.Contains("ERR"))
+            {
+                ShowResult(lblResult, rsp, false);
+                EnableButton(BtnBtTxStart, true);
+                return;
+            }
 
             //CONF:BT:TYPE DH5
             //OK
@@ -204,12 +214,15 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                EnableButton(BtnBtTxStart, true);
                 return;
             }
             rsp = mainWindow.RecvSCPI(ref ret);
             DisplayLog(rsp);
             if (rsp.Contains("ERR"))
             {
+                ShowResult(lblResult, rsp, false);
+                EnableButton(BtnBtTxStart, true);
                 return;
             }
 
@@ -221,12 +234,15 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                EnableButton(BtnBtTxStart, true);
                 return;
             }
             rsp = mainWindow.RecvSCPI(ref ret);
             DisplayLog(rsp);
             if (rsp.Contains("ERR"))
             {
+                ShowResult(lblResult, rsp, false);
+                EnableButton(BtnBtTxStart, true);
                 return;
             }
 
@@ -238,6 +254,7 @@ namespace QuameRo.UI
             if (nRtn <= 0)
             {
                 DisplayLog(ret);
+                EnableButton(BtnBtTxStart, true);
                 return;
             }
             rsp = mainWindow.RecvSCPI(ref ret);
@@ -257,6 +274,11 @@ namespace QuameRo.UI
                 EnableButton(BtnBtTxStart, false);
                 EnableButton(BtnBtTxStop, true);
                 ShowResult(lblResult, "BT Started.");
+            }
+            else
+            {
+                ShowResult(lblResult, rsp == "" ? ret : rsp, false);
+                EnableButton(BtnBtTxStart, true);
             }
         }
 
@@ -293,9 +315,8 @@ namespace QuameRo.UI
                 EnableButton(BtnBtTxStart, true);
                 EnableButton(BtnBtTxStop, false);
                 ShowResult(lblResult, "BT Stopped.");
+                mainWindow.SetCurrentRunningModule(ELTENIA100A_MODULE.None);
             }
-
-            mainWindow.SetCurrentRunningModule(ELTENIA100A_MODULE.None);
         }
 
         private void txtBtTxFreq_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)

@@ -122,6 +122,8 @@ namespace TesterStub
                 return "ERR,BT channel must be 0..78";
             if (key == "BLE:CHAN" && !InRange(value, 0, 39))
                 return "ERR,BLE channel must be 0..39";
+            if (key == "BT:ADDR" && !System.Text.RegularExpressions.Regex.IsMatch(value, "^[0-9A-Fa-f]{2}(:[0-9A-Fa-f]{2}){5}$"))
+                return "ERR,BT address must be xx:xx:xx:xx:xx:xx";
             conf[key] = value;
             return "OK";
         }
