@@ -64,6 +64,7 @@ namespace QuameRo.UI
         {
             blink_count = 0;
             blink_timer.Interval = TimeSpan.FromMilliseconds(500);
+            blink_timer.Tick -= new EventHandler(timer_Tick);
             blink_timer.Tick += new EventHandler(timer_Tick);
             if (mainWindow != null)
             {
@@ -721,6 +722,8 @@ namespace QuameRo.UI
             if (ret <= 0)
             {
                 DisplayLog(errmsg);
+                blink_timer.Stop();
+                mainWindow.SetProgress(blink_end, blink_end, false);
                 return;
             }
             res = mainWindow.RecvSCPI(ref errmsg, 30);

@@ -81,7 +81,15 @@ namespace QuameRo.UI
                 string s = txtUpBBandBw20.Text;
                 sendData = "BBAND$BW20$";
 
-                msg = File.ReadAllText(s);
+                try
+                {
+                    msg = File.ReadAllText(s);
+                }
+                catch (IOException ex)
+                {
+                    ShowResult(lblResult, "2.4G BW20M: " + ex.Message, false);
+                    return;
+                }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:WLAN:CAL " + sendData + msg;
@@ -114,7 +122,15 @@ namespace QuameRo.UI
 
                 sendData = "ABAND$BW20$";
 
-                msg = File.ReadAllText(s);
+                try
+                {
+                    msg = File.ReadAllText(s);
+                }
+                catch (IOException ex)
+                {
+                    ShowResult(lblResult, err + "\n 5G BW20M: " + ex.Message, false);
+                    return;
+                }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:WLAN:CAL " + sendData + msg;
@@ -147,7 +163,15 @@ namespace QuameRo.UI
 
                 sendData = "ABAND$BW40$";
 
-                msg = File.ReadAllText(s);
+                try
+                {
+                    msg = File.ReadAllText(s);
+                }
+                catch (IOException ex)
+                {
+                    ShowResult(lblResult, err + "\n 5G BW40M: " + ex.Message, false);
+                    return;
+                }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:WLAN:CAL " + sendData + msg;
@@ -180,7 +204,15 @@ namespace QuameRo.UI
 
                 sendData = "ABAND$BW80$";
 
-                msg = File.ReadAllText(s);
+                try
+                {
+                    msg = File.ReadAllText(s);
+                }
+                catch (IOException ex)
+                {
+                    ShowResult(lblResult, err + "\n 5G BW80M: " + ex.Message, false);
+                    return;
+                }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:WLAN:CAL " + sendData + msg;
@@ -213,7 +245,15 @@ namespace QuameRo.UI
 
                 sendData = "BR$";
 
-                msg = File.ReadAllText(s);
+                try
+                {
+                    msg = File.ReadAllText(s);
+                }
+                catch (IOException ex)
+                {
+                    ShowResult(lblResult, err + "\n BT BR " + ex.Message, false);
+                    return;
+                }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:BT:CAL " + sendData + msg;
@@ -246,7 +286,15 @@ namespace QuameRo.UI
 
                 sendData = "EDR$";
 
-                msg = File.ReadAllText(s);
+                try
+                {
+                    msg = File.ReadAllText(s);
+                }
+                catch (IOException ex)
+                {
+                    ShowResult(lblResult, err + "\n BT EDR " + ex.Message, false);
+                    return;
+                }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:BT:CAL " + sendData + msg;
@@ -276,7 +324,15 @@ namespace QuameRo.UI
             if (chkUpBLE.IsChecked == true && txtUpBLE.Text != "")
             {
 
-                msg = File.ReadAllText(txtUpBLE.Text);
+                try
+                {
+                    msg = File.ReadAllText(txtUpBLE.Text);
+                }
+                catch (IOException ex)
+                {
+                    ShowResult(lblResult, err + "\n BLE " + ex.Message, false);
+                    return;
+                }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:BLE:CAL " + msg;

@@ -225,6 +225,7 @@ namespace QuameRo.UI
             }
 
             ShowResult(lblResult, "", true);
+            BtnWlanRxMeasure.IsEnabled = false;
             Task.Run(() =>
             {
                 WlanRxProc(band, bandwidth, channel, duration);
@@ -300,6 +301,13 @@ namespace QuameRo.UI
 
             rlt = mainWindow.RecvSCPI(ref emsg, 10);
             DisplayLog(rlt);
+
+            if (rlt.Contains("ERR"))
+            {
+                ShowResult(lblResult, rlt, false);
+                EnableButton(BtnWlanRxMeasure, true);
+                return;
+            }
 
             //duration wait 
             Thread.Sleep(duration * 1000);

@@ -157,6 +157,7 @@ namespace QuameRo.UI
         {
             blink_count = 0;
             blink_timer.Interval = TimeSpan.FromMilliseconds(500);
+            blink_timer.Tick -= new EventHandler(timer_Tick);
             blink_timer.Tick += new EventHandler(timer_Tick);
 
             if (mainWindow != null)
@@ -191,6 +192,10 @@ namespace QuameRo.UI
             if (nSendLen <= 0)
             {
                 DisplayLog(recv_msg);
+                EnableButton(BtnScan, true);
+                EnableButton(BtnConnectToAP, true);
+                EnableButton(btnSetTxPower, true);
+                EnableButton(btnStaPingTest, true);
                 return;
             }
             string buf = mainWindow.RecvSCPI(ref recv_msg, 10);
@@ -327,6 +332,12 @@ namespace QuameRo.UI
             if (nSendLen <= 0)
             {
                 DisplayLog(recv_msg);
+                EnableButton(BtnConnectToAP, true);
+                EnableButton(btnSetTxPower, true);
+                EnableButton(btnStaPingTest, true);
+                EnableButton(BtnScan, true);
+                blink_timer.Stop();
+                mainWindow.SetProgress(blink_end, blink_end, false);
                 return;
             }
             recv = mainWindow.RecvSCPI(ref recv_msg, 10);
@@ -361,7 +372,7 @@ namespace QuameRo.UI
             {
                 mainWindow.SetCurrentRunningModule(ELTENIA100A_MODULE.STA_ON);
                 int pos = -1;
-                string my_ip = recv.Substring(recv.IndexOf("ip")).Replace("\n", "");
+                string my_ip = recv.IndexOf("ip") >= 0 ? recv.Substring(recv.IndexOf("ip")).Replace("\n", "") : "";
                 for (int i = 0; i < 5; i++)
                 {
                     recv_msg = "";

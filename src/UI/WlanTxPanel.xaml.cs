@@ -685,9 +685,10 @@ namespace QuameRo.UI
 
     /// <summary>
     /// Sends PROT, BW, MOD, FREQ, POW, GAP, PAYL and NOP, then INIT:WLAN:TX ON, waiting for each
-    /// reply before sending the next. A send result of 0 or less logs the shared reply string and
-    /// stops. A reply containing "ERR" shows it in red, enables Start again and stops. Only the
-    /// final reply is checked for "OK", and that is what marks transmission as on.
+    /// reply before sending the next. A send result of 0 or less logs the shared reply string,
+    /// enables Start again and stops. A reply containing "ERR" shows it in red, enables Start again
+    /// and stops. Only the final reply is checked for "OK", and that is what marks transmission as
+    /// on.
     /// </summary>
     private void WlanTxStartProc(
       string band,
@@ -712,6 +713,7 @@ namespace QuameRo.UI
       if (sendResult1 <= 0)
       {
         this.DisplayLog(str2);
+        this.EnableButton(this.BtnTxStart, true);
       }
       else
       {
@@ -730,6 +732,7 @@ namespace QuameRo.UI
           if (sendResult2 <= 0)
           {
             this.DisplayLog(str2);
+            this.EnableButton(this.BtnTxStart, true);
           }
           else
           {
@@ -748,6 +751,7 @@ namespace QuameRo.UI
               if (sendResult3 <= 0)
               {
                 this.DisplayLog(str2);
+                this.EnableButton(this.BtnTxStart, true);
               }
               else
               {
@@ -767,6 +771,7 @@ namespace QuameRo.UI
                   if (sendResult4 <= 0)
                   {
                     this.DisplayLog(str2);
+                    this.EnableButton(this.BtnTxStart, true);
                   }
                   else
                   {
@@ -785,6 +790,7 @@ namespace QuameRo.UI
                       if (sendResult5 <= 0)
                       {
                         this.DisplayLog(str2);
+                        this.EnableButton(this.BtnTxStart, true);
                       }
                       else
                       {
@@ -803,6 +809,7 @@ namespace QuameRo.UI
                           if (sendResult6 <= 0)
                           {
                             this.DisplayLog(str2);
+                            this.EnableButton(this.BtnTxStart, true);
                           }
                           else
                           {
@@ -821,6 +828,7 @@ namespace QuameRo.UI
                               if (sendResult7 <= 0)
                               {
                                 this.DisplayLog(str2);
+                                this.EnableButton(this.BtnTxStart, true);
                               }
                               else
                               {
@@ -839,6 +847,7 @@ namespace QuameRo.UI
                                   if (sendResult8 <= 0)
                                   {
                                     this.DisplayLog(str2);
+                                    this.EnableButton(this.BtnTxStart, true);
                                   }
                                   else
                                   {
@@ -857,6 +866,7 @@ namespace QuameRo.UI
                                       if (sendResult9 <= 0)
                                       {
                                         this.DisplayLog(str2);
+                                        this.EnableButton(this.BtnTxStart, true);
                                       }
                                       else
                                       {
