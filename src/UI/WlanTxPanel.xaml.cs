@@ -292,7 +292,7 @@ namespace QuameRo.UI
     /// </summary>
     public void SetText(TextBox textbox, string text)
     {
-      this.Dispatcher.Invoke(DispatcherPriority.Normal, (Delegate) new Action(() => textbox.Text = text));
+      this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => textbox.Text = text));
     }
 
     /// <summary>
@@ -301,9 +301,9 @@ namespace QuameRo.UI
     /// </summary>
     public void SetText(System.Windows.Controls.Label label, string text, System.Windows.Media.Brush brush)
     {
-      this.Dispatcher.Invoke(DispatcherPriority.Normal, (Delegate) new Action(() =>
+      this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
       {
-        label.Content = (object) text;
+        label.Content = text;
         label.Foreground = brush;
       }));
     }
@@ -315,9 +315,9 @@ namespace QuameRo.UI
     private void ShowResult(System.Windows.Controls.Label label, string msg, bool noError = true)
     {
       if (noError)
-        this.SetText(label, msg, (System.Windows.Media.Brush) System.Windows.Media.Brushes.Honeydew);
+        this.SetText(label, msg, Brushes.Honeydew);
       else
-        this.SetText(label, msg, (System.Windows.Media.Brush) System.Windows.Media.Brushes.MistyRose);
+        this.SetText(label, msg, Brushes.MistyRose);
     }
 
     /// <summary>
@@ -326,7 +326,7 @@ namespace QuameRo.UI
     /// </summary>
     public void EnableButton(Button btn, bool bEnabled)
     {
-      this.Dispatcher.Invoke(DispatcherPriority.Normal, (Delegate) new Action(() => btn.IsEnabled = bEnabled));
+      this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => btn.IsEnabled = bEnabled));
     }
 
     /// <summary>
@@ -340,20 +340,20 @@ namespace QuameRo.UI
       this.cmbProto.Items.Clear();
       if (this.cmbBand.SelectedIndex == 0)
       {
-        this.cmbProto.Items.Add((object) "11B");
-        this.cmbProto.Items.Add((object) "11G");
-        this.cmbProto.Items.Add((object) "11N");
+        this.cmbProto.Items.Add("11B");
+        this.cmbProto.Items.Add("11G");
+        this.cmbProto.Items.Add("11N");
       }
       else
       {
-        this.cmbProto.Items.Add((object) "11A");
-        this.cmbProto.Items.Add((object) "11N");
-        this.cmbProto.Items.Add((object) "11AC");
+        this.cmbProto.Items.Add("11A");
+        this.cmbProto.Items.Add("11N");
+        this.cmbProto.Items.Add("11AC");
       }
       // Starts with the 2.4 GHz frequencies; the bandwidth handler replaces this list when a
       // bandwidth is selected.
       foreach (string key in this.FrequencyChannel_24G.Keys)
-        this.cmbFrequency.Items.Add((object) key);
+        this.cmbFrequency.Items.Add(key);
       this.cmbBand.SelectedIndex = this.txValue.BandIdx;
       this.cmbProto.SelectedIndex = this.txValue.ProtocolIdx;
       this.cmbBandwidth.SelectedIndex = this.txValue.BandwidthIdx;
@@ -378,9 +378,9 @@ namespace QuameRo.UI
         if (this.cmbProto != null)
         {
           this.cmbProto.Items.Clear();
-          this.cmbProto.Items.Add((object) "11B");
-          this.cmbProto.Items.Add((object) "11G");
-          this.cmbProto.Items.Add((object) "11N");
+          this.cmbProto.Items.Add("11B");
+          this.cmbProto.Items.Add("11G");
+          this.cmbProto.Items.Add("11N");
           // Index 2 selects 11N, which runs cmbProto_SelectionChanged before the bandwidth list
           // below is rebuilt.
           this.cmbProto.SelectedIndex = 2;
@@ -388,7 +388,7 @@ namespace QuameRo.UI
         if (this.cmbBandwidth == null)
           return;
         this.cmbBandwidth.Items.Clear();
-        this.cmbBandwidth.Items.Add((object) "20M");
+        this.cmbBandwidth.Items.Add("20M");
       }
       else
       {
@@ -399,17 +399,17 @@ namespace QuameRo.UI
         if (this.cmbProto != null)
         {
           this.cmbProto.Items.Clear();
-          this.cmbProto.Items.Add((object) "11A");
-          this.cmbProto.Items.Add((object) "11N");
-          this.cmbProto.Items.Add((object) "11AC");
+          this.cmbProto.Items.Add("11A");
+          this.cmbProto.Items.Add("11N");
+          this.cmbProto.Items.Add("11AC");
           // Index 1 selects 11N on 5 GHz.
           this.cmbProto.SelectedIndex = 1;
         }
         if (this.cmbBandwidth == null)
           return;
         this.cmbBandwidth.Items.Clear();
-        this.cmbBandwidth.Items.Add((object) "20M");
-        this.cmbBandwidth.Items.Add((object) "40M");
+        this.cmbBandwidth.Items.Add("20M");
+        this.cmbBandwidth.Items.Add("40M");
       }
     }
 
@@ -444,7 +444,7 @@ namespace QuameRo.UI
       string str = this.cmbFrequency.SelectedItem.ToString();
       // Example: "2437" gives 6. A frequency found in no table shows 0.
       int channel = this.GetChannel(str);
-      this.lblChannel.Content = (object) channel.ToString();
+      this.lblChannel.Content = channel.ToString();
     }
 
     /// <summary>
@@ -490,34 +490,34 @@ namespace QuameRo.UI
         case "11B":
           // 11B leaves the bandwidth list as it was; only the modulation rates change.
           foreach (string str in strArray1)
-            this.cmbModulation.Items.Add((object) str);
+            this.cmbModulation.Items.Add(str);
           break;
         case "11G":
         case "11A":
           this.cmbBandwidth.Items.Clear();
-          this.cmbBandwidth.Items.Add((object) "20M");
+          this.cmbBandwidth.Items.Add("20M");
           foreach (string str in strArray2)
-            this.cmbModulation.Items.Add((object) str);
+            this.cmbModulation.Items.Add(str);
           break;
         case "11N":
           this.cmbBandwidth.Items.Clear();
-          this.cmbBandwidth.Items.Add((object) "20M");
+          this.cmbBandwidth.Items.Add("20M");
           if (this.cmbBand.SelectedIndex == 1)
-            this.cmbBandwidth.Items.Add((object) "40M");
+            this.cmbBandwidth.Items.Add("40M");
           foreach (string str in strArray3)
-            this.cmbModulation.Items.Add((object) str);
+            this.cmbModulation.Items.Add(str);
           break;
         case "11AC":
           this.cmbBandwidth.Items.Clear();
-          this.cmbBandwidth.Items.Add((object) "20M");
-          this.cmbBandwidth.Items.Add((object) "40M");
-          this.cmbBandwidth.Items.Add((object) "80M");
+          this.cmbBandwidth.Items.Add("20M");
+          this.cmbBandwidth.Items.Add("40M");
+          this.cmbBandwidth.Items.Add("80M");
           foreach (string str in strArray3)
-            this.cmbModulation.Items.Add((object) str);
-          this.cmbModulation.Items.Add((object) "MCS8");
+            this.cmbModulation.Items.Add(str);
+          this.cmbModulation.Items.Add("MCS8");
           if (this.cmbBandwidth.SelectedIndex == 1 || this.cmbBandwidth.SelectedIndex == 2)
           {
-            this.cmbModulation.Items.Add((object) "MCS9");
+            this.cmbModulation.Items.Add("MCS9");
             break;
           }
           break;
@@ -539,7 +539,7 @@ namespace QuameRo.UI
       if (this.cmbBand.SelectedIndex == 0)
       {
         foreach (string key in this.FrequencyChannel_24G.Keys)
-          this.cmbFrequency.Items.Add((object) key);
+          this.cmbFrequency.Items.Add(key);
       }
       else
       {
@@ -549,19 +549,19 @@ namespace QuameRo.UI
         if (this.cmbBandwidth.SelectedIndex == 0)
         {
           foreach (string key in this.FrequencyChannel_5G_20.Keys)
-            this.cmbFrequency.Items.Add((object) key);
+            this.cmbFrequency.Items.Add(key);
         }
         else if (this.cmbBandwidth.SelectedIndex == 1)
         {
           foreach (string key in this.FrequencyChannel_5G_40.Keys)
-            this.cmbFrequency.Items.Add((object) key);
+            this.cmbFrequency.Items.Add(key);
         }
         else
         {
           if (this.cmbBandwidth.SelectedIndex != 2)
             return;
           foreach (string key in this.FrequencyChannel_5G_80.Keys)
-            this.cmbFrequency.Items.Add((object) key);
+            this.cmbFrequency.Items.Add(key);
         }
       }
     }
@@ -586,7 +586,7 @@ namespace QuameRo.UI
     /// </summary>
     public void InitControls()
     {
-      this.SetText(this.lblResult, "", (System.Windows.Media.Brush) System.Windows.Media.Brushes.Honeydew);
+      this.SetText(this.lblResult, "", Brushes.Honeydew);
       this.EnableButton(this.BtnTxStart, true);
       this.EnableButton(this.BtnTxStop, true);
     }
@@ -678,7 +678,7 @@ namespace QuameRo.UI
           // Clears the previous result before the worker starts, then runs the command sequence on
           // a thread-pool task so the SCPI exchanges do not block the UI.
           this.ShowResult(this.lblResult, string.Empty);
-          Task.Run((Action) (() => this.WlanTxStartProc("A", proto, bandwidth, modulation, freq, power, gap, payload, txNop)));
+          Task.Run(() => this.WlanTxStartProc("A", proto, bandwidth, modulation, freq, power, gap, payload, txNop));
         }
       }
     }
@@ -980,7 +980,7 @@ namespace QuameRo.UI
     /// </summary>
     private void txtPower_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
-      if (char.IsDigit(e.Text, e.Text.Length - 1) || object.Equals((object) e.Text, (object) "-") || object.Equals((object) e.Text, (object) "."))
+      if (char.IsDigit(e.Text, e.Text.Length - 1) || object.Equals(e.Text, "-") || object.Equals(e.Text, "."))
         return;
       e.Handled = true;
     }
