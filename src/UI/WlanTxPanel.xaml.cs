@@ -441,9 +441,9 @@ namespace QuameRo.UI
       // this handler, so it returns without touching the channel label.
       if (this.cmbFrequency.SelectedItem == null)
         return;
-      string str = this.cmbFrequency.SelectedItem.ToString();
+      string freq = this.cmbFrequency.SelectedItem.ToString();
       // Example: "2437" gives 6. A frequency found in no table shows 0.
-      int channel = this.GetChannel(str);
+      int channel = this.GetChannel(freq);
       this.lblChannel.Content = channel.ToString();
     }
 
@@ -454,8 +454,8 @@ namespace QuameRo.UI
     /// </summary>
     private void cmbProto_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-      string[] strArray1 = new string[4]{ "1M", "2M", "5.5M", "11M" };
-      string[] strArray2 = new string[8]
+      string[] cckRates = new string[4]{ "1M", "2M", "5.5M", "11M" };
+      string[] ofdmRates = new string[8]
       {
         "6M",
         "9M",
@@ -466,7 +466,7 @@ namespace QuameRo.UI
         "48M",
         "54M"
       };
-      string[] strArray3 = new string[8]
+      string[] mcsRates = new string[8]
       {
         "MCS0",
         "MCS1",
@@ -489,14 +489,14 @@ namespace QuameRo.UI
       {
         case "11B":
           // 11B leaves the bandwidth list as it was; only the modulation rates change.
-          foreach (string str in strArray1)
+          foreach (string str in cckRates)
             this.cmbModulation.Items.Add(str);
           break;
         case "11G":
         case "11A":
           this.cmbBandwidth.Items.Clear();
           this.cmbBandwidth.Items.Add("20M");
-          foreach (string str in strArray2)
+          foreach (string str in ofdmRates)
             this.cmbModulation.Items.Add(str);
           break;
         case "11N":
@@ -504,7 +504,7 @@ namespace QuameRo.UI
           this.cmbBandwidth.Items.Add("20M");
           if (this.cmbBand.SelectedIndex == 1)
             this.cmbBandwidth.Items.Add("40M");
-          foreach (string str in strArray3)
+          foreach (string str in mcsRates)
             this.cmbModulation.Items.Add(str);
           break;
         case "11AC":
@@ -512,7 +512,7 @@ namespace QuameRo.UI
           this.cmbBandwidth.Items.Add("20M");
           this.cmbBandwidth.Items.Add("40M");
           this.cmbBandwidth.Items.Add("80M");
-          foreach (string str in strArray3)
+          foreach (string str in mcsRates)
             this.cmbModulation.Items.Add(str);
           this.cmbModulation.Items.Add("MCS8");
           if (this.cmbBandwidth.SelectedIndex == 1 || this.cmbBandwidth.SelectedIndex == 2)
@@ -651,8 +651,7 @@ namespace QuameRo.UI
         string modulation = this.cmbModulation.Text.Replace("MCS", "M");
         // Keeps the text before any '('. A plain key such as "5180" contains none, so the whole
         // string is used.
-        string[] strArray2 = this.cmbFrequency.Text.Split('(');
-        string freq = strArray2[0].Trim();
+        string freq = this.cmbFrequency.Text.Split('(')[0].Trim();
         if (this.GetChannel(freq) <= 0)
         {
           this.DisplayLog("Failed to get channel!");
@@ -685,7 +684,7 @@ namespace QuameRo.UI
 
     /// <summary>
     /// Sends PROT, BW, MOD, FREQ, POW, GAP, PAYL and NOP, then INIT:WLAN:TX ON, waiting for each
-    /// reply before sending the next. A send result of 0 or less logs the shared reply string,
+    /// reply before sending the next. A send result of 0 or less logs the error string,
     /// enables Start again and stops. A reply containing "ERR" shows it in red, enables Start again
     /// and stops. Only the final reply is checked for "OK", and that is what marks transmission as
     /// on.
@@ -703,179 +702,179 @@ namespace QuameRo.UI
     {
       // The same string is passed by ref to every SendSCPI and RecvSCPI call; after a failed send,
       // its contents are what gets logged.
-      string str2 = string.Empty;
+      string error = string.Empty;
       // Start stays disabled while the sequence runs, so a second click cannot start an
       // overlapping sequence.
       this.EnableButton(this.BtnTxStart, false);
       string scpiCommand1 = "CONF:WLAN:PROT " + proto;
-      int sendResult1 = this.mainWindow.SendSCPI(scpiCommand1, ref str2);
+      int sendResult1 = this.mainWindow.SendSCPI(scpiCommand1, ref error);
       this.DisplayLog(scpiCommand1);
       if (sendResult1 <= 0)
       {
-        this.DisplayLog(str2);
+        this.DisplayLog(error);
         this.EnableButton(this.BtnTxStart, true);
       }
       else
       {
-        string str3 = this.mainWindow.RecvSCPI(ref str2, 10);
-        this.DisplayLog(str3);
-        if (str3.Contains("ERR"))
+        string reply1 = this.mainWindow.RecvSCPI(ref error, 10);
+        this.DisplayLog(reply1);
+        if (reply1.Contains("ERR"))
         {
-          this.ShowResult(this.lblResult, str3, false);
+          this.ShowResult(this.lblResult, reply1, false);
           this.EnableButton(this.BtnTxStart, true);
         }
         else
         {
           string scpiCommand2 = "CONF:WLAN:BW " + bandwidth;
-          int sendResult2 = this.mainWindow.SendSCPI(scpiCommand2, ref str2);
+          int sendResult2 = this.mainWindow.SendSCPI(scpiCommand2, ref error);
           this.DisplayLog(scpiCommand2);
           if (sendResult2 <= 0)
           {
-            this.DisplayLog(str2);
+            this.DisplayLog(error);
             this.EnableButton(this.BtnTxStart, true);
           }
           else
           {
-            string str4 = this.mainWindow.RecvSCPI(ref str2, 10);
-            this.DisplayLog(str4);
-            if (str4.Contains("ERR"))
+            string reply2 = this.mainWindow.RecvSCPI(ref error, 10);
+            this.DisplayLog(reply2);
+            if (reply2.Contains("ERR"))
             {
-              this.ShowResult(this.lblResult, str4, false);
+              this.ShowResult(this.lblResult, reply2, false);
               this.EnableButton(this.BtnTxStart, true);
             }
             else
             {
               string scpiCommand3 = "CONF:WLAN:MOD " + modulation;
-              int sendResult3 = this.mainWindow.SendSCPI(scpiCommand3, ref str2);
+              int sendResult3 = this.mainWindow.SendSCPI(scpiCommand3, ref error);
               this.DisplayLog(scpiCommand3);
               if (sendResult3 <= 0)
               {
-                this.DisplayLog(str2);
+                this.DisplayLog(error);
                 this.EnableButton(this.BtnTxStart, true);
               }
               else
               {
-                string str5 = this.mainWindow.RecvSCPI(ref str2, 10);
-                this.DisplayLog(str5);
-                if (str5.Contains("ERR"))
+                string reply3 = this.mainWindow.RecvSCPI(ref error, 10);
+                this.DisplayLog(reply3);
+                if (reply3.Contains("ERR"))
                 {
-                  this.ShowResult(this.lblResult, str5, false);
+                  this.ShowResult(this.lblResult, reply3, false);
                   this.EnableButton(this.BtnTxStart, true);
                 }
                 else
                 {
                   // The frequency key is sent with a unit, for example "CONF:WLAN:FREQ 5180MHz".
                   string scpiCommand4 = "CONF:WLAN:FREQ " + freq + "MHz";
-                  int sendResult4 = this.mainWindow.SendSCPI(scpiCommand4, ref str2);
+                  int sendResult4 = this.mainWindow.SendSCPI(scpiCommand4, ref error);
                   this.DisplayLog(scpiCommand4);
                   if (sendResult4 <= 0)
                   {
-                    this.DisplayLog(str2);
+                    this.DisplayLog(error);
                     this.EnableButton(this.BtnTxStart, true);
                   }
                   else
                   {
-                    string str6 = this.mainWindow.RecvSCPI(ref str2, 10);
-                    this.DisplayLog(str6);
-                    if (str6.Contains("ERR"))
+                    string reply4 = this.mainWindow.RecvSCPI(ref error, 10);
+                    this.DisplayLog(reply4);
+                    if (reply4.Contains("ERR"))
                     {
-                      this.ShowResult(this.lblResult, str6, false);
+                      this.ShowResult(this.lblResult, reply4, false);
                       this.EnableButton(this.BtnTxStart, true);
                     }
                     else
                     {
                       string scpiCommand5 = "CONF:WLAN:POW " + power;
-                      int sendResult5 = this.mainWindow.SendSCPI(scpiCommand5, ref str2);
+                      int sendResult5 = this.mainWindow.SendSCPI(scpiCommand5, ref error);
                       this.DisplayLog(scpiCommand5);
                       if (sendResult5 <= 0)
                       {
-                        this.DisplayLog(str2);
+                        this.DisplayLog(error);
                         this.EnableButton(this.BtnTxStart, true);
                       }
                       else
                       {
-                        string str7 = this.mainWindow.RecvSCPI(ref str2, 10);
-                        this.DisplayLog(str7);
-                        if (str7.Contains("ERR"))
+                        string reply5 = this.mainWindow.RecvSCPI(ref error, 10);
+                        this.DisplayLog(reply5);
+                        if (reply5.Contains("ERR"))
                         {
-                          this.ShowResult(this.lblResult, str7, false);
+                          this.ShowResult(this.lblResult, reply5, false);
                           this.EnableButton(this.BtnTxStart, true);
                         }
                         else
                         {
                           string scpiCommand6 = "CONF:WLAN:GAP " + gap;
-                          int sendResult6 = this.mainWindow.SendSCPI(scpiCommand6, ref str2);
+                          int sendResult6 = this.mainWindow.SendSCPI(scpiCommand6, ref error);
                           this.DisplayLog(scpiCommand6);
                           if (sendResult6 <= 0)
                           {
-                            this.DisplayLog(str2);
+                            this.DisplayLog(error);
                             this.EnableButton(this.BtnTxStart, true);
                           }
                           else
                           {
-                            string str8 = this.mainWindow.RecvSCPI(ref str2, 10);
-                            this.DisplayLog(str8);
-                            if (str8.Contains("ERR"))
+                            string reply6 = this.mainWindow.RecvSCPI(ref error, 10);
+                            this.DisplayLog(reply6);
+                            if (reply6.Contains("ERR"))
                             {
-                              this.ShowResult(this.lblResult, str8, false);
+                              this.ShowResult(this.lblResult, reply6, false);
                               this.EnableButton(this.BtnTxStart, true);
                             }
                             else
                             {
                               string scpiCommand7 = "CONF:WLAN:PAYL " + payload;
-                              int sendResult7 = this.mainWindow.SendSCPI(scpiCommand7, ref str2);
+                              int sendResult7 = this.mainWindow.SendSCPI(scpiCommand7, ref error);
                               this.DisplayLog(scpiCommand7);
                               if (sendResult7 <= 0)
                               {
-                                this.DisplayLog(str2);
+                                this.DisplayLog(error);
                                 this.EnableButton(this.BtnTxStart, true);
                               }
                               else
                               {
-                                string str9 = this.mainWindow.RecvSCPI(ref str2, 10);
-                                this.DisplayLog(str9);
-                                if (str9.Contains("ERR"))
+                                string reply7 = this.mainWindow.RecvSCPI(ref error, 10);
+                                this.DisplayLog(reply7);
+                                if (reply7.Contains("ERR"))
                                 {
-                                  this.ShowResult(this.lblResult, str9, false);
+                                  this.ShowResult(this.lblResult, reply7, false);
                                   this.EnableButton(this.BtnTxStart, true);
                                 }
                                 else
                                 {
                                   string scpiCommand8 = "CONF:WLAN:NOP " + txNop;
-                                  int sendResult8 = this.mainWindow.SendSCPI(scpiCommand8, ref str2);
+                                  int sendResult8 = this.mainWindow.SendSCPI(scpiCommand8, ref error);
                                   this.DisplayLog(scpiCommand8);
                                   if (sendResult8 <= 0)
                                   {
-                                    this.DisplayLog(str2);
+                                    this.DisplayLog(error);
                                     this.EnableButton(this.BtnTxStart, true);
                                   }
                                   else
                                   {
-                                    string str10 = this.mainWindow.RecvSCPI(ref str2, 10);
-                                    this.DisplayLog(str10);
-                                    if (str10.Contains("ERR"))
+                                    string reply8 = this.mainWindow.RecvSCPI(ref error, 10);
+                                    this.DisplayLog(reply8);
+                                    if (reply8.Contains("ERR"))
                                     {
-                                      this.ShowResult(this.lblResult, str10, false);
+                                      this.ShowResult(this.lblResult, reply8, false);
                                       this.EnableButton(this.BtnTxStart, true);
                                     }
                                     else
                                     {
                                       string scpiCommand9 = "INIT:WLAN:TX ON";
-                                      int sendResult9 = this.mainWindow.SendSCPI(scpiCommand9, ref str2);
+                                      int sendResult9 = this.mainWindow.SendSCPI(scpiCommand9, ref error);
                                       this.DisplayLog(scpiCommand9);
                                       if (sendResult9 <= 0)
                                       {
-                                        this.DisplayLog(str2);
+                                        this.DisplayLog(error);
                                         this.EnableButton(this.BtnTxStart, true);
                                       }
                                       else
                                       {
-                                        string str11 = this.mainWindow.RecvSCPI(ref str2, 10);
-                                        this.DisplayLog(str11);
+                                        string reply9 = this.mainWindow.RecvSCPI(ref error, 10);
+                                        this.DisplayLog(reply9);
                                         // This step requires "OK" in the reply, unlike the
                                         // configuration steps, which only reject a reply
                                         // containing "ERR".
-                                        if (str11.Contains("OK"))
+                                        if (reply9.Contains("OK"))
                                         {
                                           this.bTxOn = true;
                                           // Records WLAN TX as MainWindow's running module, which
@@ -918,16 +917,16 @@ namespace QuameRo.UI
     /// </summary>
     public void WlanTxStop()
     {
-      string str1 = string.Empty;
+      string error = string.Empty;
       this.EnableButton(this.BtnTxStop, false);
       string scpiCommand = "INIT:WLAN:TX OFF";
-      int sendResult = this.mainWindow.SendSCPI(scpiCommand, ref str1);
+      int sendResult = this.mainWindow.SendSCPI(scpiCommand, ref error);
       this.DisplayLog(scpiCommand);
       if (sendResult <= 0)
-        this.DisplayLog(str1);
-      string str2 = this.mainWindow.RecvSCPI(ref str1, 10);
-      this.DisplayLog(str2);
-      if (str2.Contains("OK"))
+        this.DisplayLog(error);
+      string reply = this.mainWindow.RecvSCPI(ref error, 10);
+      this.DisplayLog(reply);
+      if (reply.Contains("OK"))
       {
         this.bTxOn = false;
         this.ShowResult(this.lblResult, "WLAN TX Stopped.");
@@ -942,15 +941,15 @@ namespace QuameRo.UI
     /// </summary>
     public void OnDisconnect()
     {
-      string str = string.Empty;
+      string error = string.Empty;
       string scpiCommand = "INIT:WLAN:TX OFF";
       if (!this.bTxOn)
         return;
-      int sendResult = this.mainWindow.SendSCPI(scpiCommand, ref str);
+      int sendResult = this.mainWindow.SendSCPI(scpiCommand, ref error);
       this.DisplayLog(scpiCommand);
       if (sendResult <= 0)
-        this.DisplayLog(str);
-      string msg = this.mainWindow.RecvSCPI(ref str, 10);
+        this.DisplayLog(error);
+      string msg = this.mainWindow.RecvSCPI(ref error, 10);
       this.DisplayLog(msg);
       if (!msg.Contains("OK"))
         return;
