@@ -82,16 +82,16 @@ namespace QuameRo
                     // IsDefault makes Enter press this button, and Focus puts the keyboard on it
                     // when the dialog opens.
                     Ok.IsDefault = true;
-                    Ok1.Visibility = Visibility.Hidden;
-                    CanCel.Visibility = Visibility.Hidden;
+                    Yes.Visibility = Visibility.Hidden;
+                    No.Visibility = Visibility.Hidden;
                     Ok.Focus();
                     break;
                 case MessageBoxButtonType.YesNo:
-                    Ok1.IsDefault = true;
-                    Ok1.Visibility = Visibility.Visible;
-                    CanCel.Visibility = Visibility.Visible;
+                    Yes.IsDefault = true;
+                    Yes.Visibility = Visibility.Visible;
+                    No.Visibility = Visibility.Visible;
                     Ok.Visibility = Visibility.Hidden;
-                    Ok1.Focus();
+                    Yes.Focus();
                     break;
             }
         }
@@ -107,13 +107,13 @@ namespace QuameRo
             switch (image)
             {
                 case MessageBoxImage.Question:
-                    path = string.Format("../../Resources/question_px64.png");
+                    path = "../../Resources/question_px64.png";
                     break;
                 case MessageBoxImage.Information:
-                    path = string.Format("../../Resources/info_px64.png");
+                    path = "../../Resources/info_px64.png";
                     break;
                 case MessageBoxImage.Error:
-                    path = string.Format("../../Resources/warning_px128.png");
+                    path = "../../Resources/warning_px128.png";
                     break;
                 default:
                     return;
@@ -123,13 +123,13 @@ namespace QuameRo
             img.Source = new BitmapImage(uri);
         }
 
-        private void Ok1_Click(object sender, RoutedEventArgs e)
+        private void Ok_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
             this.Close();
         }
 
-        private void CanCel_Click(object sender, RoutedEventArgs e)
+        private void No_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = false;
             this.Close();

@@ -1018,13 +1018,13 @@ namespace QuameRo.UI
       {
         this.txtNop.Visibility = Visibility.Hidden;
         this.lblNop.Visibility = Visibility.Hidden;
-        this.lblNop2.Visibility = Visibility.Hidden;
+        this.lblNopUnit.Visibility = Visibility.Hidden;
       }
       else
       {
         this.txtNop.Visibility = Visibility.Visible;
         this.lblNop.Visibility = Visibility.Visible;
-        this.lblNop2.Visibility = Visibility.Visible;
+        this.lblNopUnit.Visibility = Visibility.Visible;
       }
     }
   }
