@@ -138,7 +138,7 @@ namespace QuameRo.UI
         {
             mainWindow.SetProgress(blink_count, blink_end, false);
             blink_count += 10;
-            if (blink_count >= 1000)
+            if (blink_count >= blink_end)
             {
                 blink_count = 0;
             }
