@@ -189,7 +189,6 @@ namespace QuameRo
                 }
 
                 nTimeout += 50;
-                string tmp = string.Format("read delay count : {0}", nTimeout);
             }
             Logger.Instance.Debug(" >> " + recv);
 
@@ -202,8 +201,6 @@ namespace QuameRo
         /// </summary>
         public bool SerialQueryTest(string cmd, ref string recv)
         {
-            int nTimeout = 0;
-
             recv = "";
             string resp = "";
 
@@ -230,9 +227,6 @@ namespace QuameRo
                     recv = e.Message;
                     return false;
                 }
-
-                nTimeout++;
-                string tmp = string.Format("read delay count : {0}", nTimeout);
             }
             Logger.Instance.Debug(" >> " + recv);
 
@@ -288,15 +282,6 @@ namespace QuameRo
 
                 // Sleep(0) yields the rest of the time slice between single-byte reads.
                 Thread.Sleep(0);
-            }
-
-            if (idx > 0)
-            {
-                StringBuilder sb = new StringBuilder();
-                for (int i = 0; i <= idx - stx; i++)
-                {
-                    sb.Append(string.Format("{0}", recv[i]));
-                }
             }
 
             return idx - stx + 1;
@@ -358,15 +343,6 @@ namespace QuameRo
                 }
 
                 nTimeout += 10;
-            }
-
-            if (readBytes > 0)
-            {
-                StringBuilder sb = new StringBuilder();
-                for (int i = 0; i < buffer.Length; i++)
-                {
-                    sb.Append(string.Format("{0:X2} ", buffer[i]));
-                }
             }
 
             return readBytes;

@@ -38,7 +38,6 @@ namespace BkLogger
             if (!dirPath.Exists)
             {
                 dirPath.Create();
-                dirPath = new DirectoryInfo(dir);
             }
         }
 

@@ -176,7 +176,7 @@ namespace QuameRo.UI
             blink_count = 0;
             blink_timer.Start();
 
-            String cmd = "CONF:BT:SCANFILT " + rssiFilter.ToString();
+            String cmd = "CONF:BT:SCANFILT " + rssiFilter;
             int nRtn = mainWindow.SendSCPI(cmd, ref ret);
             DisplayLog(cmd);
             if (nRtn <= 0)
@@ -190,7 +190,7 @@ namespace QuameRo.UI
             String recv = mainWindow.RecvSCPI(ref ret);
             DisplayLog(recv);
 
-            cmd = "CONF:BT:SCANDURA " + duration.ToString();
+            cmd = "CONF:BT:SCANDURA " + duration;
             nRtn = mainWindow.SendSCPI(cmd, ref ret);
             DisplayLog(cmd);
             if (nRtn <= 0)
@@ -279,7 +279,6 @@ namespace QuameRo.UI
         {
             String ret = "";
             String rsp;
-            String log = "";
 
             EnableButton(btnBTConnect, false);
 

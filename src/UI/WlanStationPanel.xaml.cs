@@ -407,17 +407,14 @@ namespace QuameRo.UI
                 {
                     if ((pos = line.IndexOf("signal:")) >= 0)
                     {
-                        var sig = line.Substring(pos + 7);
                         SetText(lblStaAPRssi, line.Substring(pos + 7));
                     }
                     if ((pos = line.IndexOf("tx bitrate:")) >= 0)
                     {
-                        var tx = line.Substring(pos + 11);
                         SetText(lblStaAPTxRate, line.Substring(pos + 11));
                     }
                     if ((pos = line.IndexOf("rx bitrate:")) >= 0)
                     {
-                        var rx = line.Substring(pos + 11);
                         SetText(lblStaAPRxRate, line.Substring(pos + 11));
                     }
                 }
