@@ -68,10 +68,10 @@ namespace QuameRo.UI
             string sendData = string.Empty;
             string module = string.Empty;
             string send;
-            string retData = "";
+            string error = "";
             string msg;
             int len;
-            string err = "";
+            string uploaded = "";
 
 
             ShowResult(lblResult, string.Empty, true);
@@ -94,19 +94,19 @@ namespace QuameRo.UI
 
                 send = "UP:WLAN:CAL " + sendData + msg;
 
-                len = mainWindow.SendSCPI(send, ref retData);
+                len = mainWindow.SendSCPI(send, ref error);
                 mainWindow.DisplayLog(send);
                 if (len <= 0)
                 {
-                    mainWindow.DisplayLog(retData);
+                    mainWindow.DisplayLog(error);
                     return;
                 }
 
-                string recvMsg = mainWindow.RecvSCPI(ref retData, 10);
+                string recvMsg = mainWindow.RecvSCPI(ref error, 10);
                 mainWindow.DisplayLog(recvMsg);
                 if (recvMsg.Contains("OK"))
                 {
-                    err += "2.4G BW20M: OK,  ";
+                    uploaded += "2.4G BW20M: OK,  ";
                 }
                 else
                 {
@@ -128,30 +128,30 @@ namespace QuameRo.UI
                 }
                 catch (IOException ex)
                 {
-                    ShowResult(lblResult, err + "\n 5G BW20M: " + ex.Message, false);
+                    ShowResult(lblResult, uploaded + "\n 5G BW20M: " + ex.Message, false);
                     return;
                 }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:WLAN:CAL " + sendData + msg;
 
-                len = mainWindow.SendSCPI(send, ref retData);
+                len = mainWindow.SendSCPI(send, ref error);
                 mainWindow.DisplayLog(send);
                 if (len <= 0)
                 {
-                    mainWindow.DisplayLog(retData);
+                    mainWindow.DisplayLog(error);
                     return;
                 }
 
-                string recvMsg = mainWindow.RecvSCPI(ref retData, 10);
+                string recvMsg = mainWindow.RecvSCPI(ref error, 10);
                 mainWindow.DisplayLog(recvMsg);
                 if (recvMsg.Contains("OK"))
                 {
-                    err += "5G BW20M: OK,  ";
+                    uploaded += "5G BW20M: OK,  ";
                 }
                 else
                 {
-                    ShowResult(lblResult, err + "\n 5G BW20M: " + recvMsg, false);
+                    ShowResult(lblResult, uploaded + "\n 5G BW20M: " + recvMsg, false);
                     return;
                 }
 
@@ -169,30 +169,30 @@ namespace QuameRo.UI
                 }
                 catch (IOException ex)
                 {
-                    ShowResult(lblResult, err + "\n 5G BW40M: " + ex.Message, false);
+                    ShowResult(lblResult, uploaded + "\n 5G BW40M: " + ex.Message, false);
                     return;
                 }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:WLAN:CAL " + sendData + msg;
 
-                len = mainWindow.SendSCPI(send, ref retData);
+                len = mainWindow.SendSCPI(send, ref error);
                 mainWindow.DisplayLog(send);
                 if (len <= 0)
                 {
-                    mainWindow.DisplayLog(retData);
+                    mainWindow.DisplayLog(error);
                     return;
                 }
 
-                string recvMsg = mainWindow.RecvSCPI(ref retData, 10);
+                string recvMsg = mainWindow.RecvSCPI(ref error, 10);
                 mainWindow.DisplayLog(recvMsg);
                 if (recvMsg.Contains("OK"))
                 {
-                    err += "5G BW40M: OK,  ";
+                    uploaded += "5G BW40M: OK,  ";
                 }
                 else
                 {
-                    ShowResult(lblResult, err + "\n 5G BW40M: " + recvMsg, false);
+                    ShowResult(lblResult, uploaded + "\n 5G BW40M: " + recvMsg, false);
                     return;
                 }
 
@@ -210,30 +210,30 @@ namespace QuameRo.UI
                 }
                 catch (IOException ex)
                 {
-                    ShowResult(lblResult, err + "\n 5G BW80M: " + ex.Message, false);
+                    ShowResult(lblResult, uploaded + "\n 5G BW80M: " + ex.Message, false);
                     return;
                 }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:WLAN:CAL " + sendData + msg;
 
-                len = mainWindow.SendSCPI(send, ref retData);
+                len = mainWindow.SendSCPI(send, ref error);
                 mainWindow.DisplayLog(send);
                 if (len <= 0)
                 {
-                    mainWindow.DisplayLog(retData);
+                    mainWindow.DisplayLog(error);
                     return;
                 }
 
-                string recvMsg = mainWindow.RecvSCPI(ref retData, 10);
+                string recvMsg = mainWindow.RecvSCPI(ref error, 10);
                 mainWindow.DisplayLog(recvMsg);
                 if (recvMsg.Contains("OK"))
                 {
-                    err += "5G BW80M: OK,  ";
+                    uploaded += "5G BW80M: OK,  ";
                 }
                 else
                 {
-                    ShowResult(lblResult, err + "\n 5G BW80M: " + recvMsg, false);
+                    ShowResult(lblResult, uploaded + "\n 5G BW80M: " + recvMsg, false);
                     return;
                 }
 
@@ -251,30 +251,30 @@ namespace QuameRo.UI
                 }
                 catch (IOException ex)
                 {
-                    ShowResult(lblResult, err + "\n BT BR " + ex.Message, false);
+                    ShowResult(lblResult, uploaded + "\n BT BR " + ex.Message, false);
                     return;
                 }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:BT:CAL " + sendData + msg;
 
-                len = mainWindow.SendSCPI(send, ref retData);
+                len = mainWindow.SendSCPI(send, ref error);
                 mainWindow.DisplayLog(send);
                 if (len <= 0)
                 {
-                    mainWindow.DisplayLog(retData);
+                    mainWindow.DisplayLog(error);
                     return;
                 }
 
-                string recvMsg = mainWindow.RecvSCPI(ref retData, 10);
+                string recvMsg = mainWindow.RecvSCPI(ref error, 10);
                 mainWindow.DisplayLog(recvMsg);
                 if (recvMsg.Contains("OK"))
                 {
-                    err += " BT BR: OK,  ";
+                    uploaded += " BT BR: OK,  ";
                 }
                 else
                 {
-                    ShowResult(lblResult, err + "\n BT BR " + recvMsg, false);
+                    ShowResult(lblResult, uploaded + "\n BT BR " + recvMsg, false);
                     return;
                 }
 
@@ -292,30 +292,30 @@ namespace QuameRo.UI
                 }
                 catch (IOException ex)
                 {
-                    ShowResult(lblResult, err + "\n BT EDR " + ex.Message, false);
+                    ShowResult(lblResult, uploaded + "\n BT EDR " + ex.Message, false);
                     return;
                 }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:BT:CAL " + sendData + msg;
 
-                len = mainWindow.SendSCPI(send, ref retData);
+                len = mainWindow.SendSCPI(send, ref error);
                 mainWindow.DisplayLog(send);
                 if (len <= 0)
                 {
-                    mainWindow.DisplayLog(retData);
+                    mainWindow.DisplayLog(error);
                     return;
                 }
 
-                string recvMsg = mainWindow.RecvSCPI(ref retData, 10);
+                string recvMsg = mainWindow.RecvSCPI(ref error, 10);
                 mainWindow.DisplayLog(recvMsg);
                 if (recvMsg.Contains("OK"))
                 {
-                    err += "BT EDR: OK,  ";
+                    uploaded += "BT EDR: OK,  ";
                 }
                 else
                 {
-                    ShowResult(lblResult, err + "\n BT EDR " + recvMsg, false);
+                    ShowResult(lblResult, uploaded + "\n BT EDR " + recvMsg, false);
                     return;
                 }
 
@@ -330,44 +330,44 @@ namespace QuameRo.UI
                 }
                 catch (IOException ex)
                 {
-                    ShowResult(lblResult, err + "\n BLE " + ex.Message, false);
+                    ShowResult(lblResult, uploaded + "\n BLE " + ex.Message, false);
                     return;
                 }
                 msg = msg.Replace("\r\n", "$");
 
                 send = "UP:BLE:CAL " + msg;
 
-                len = mainWindow.SendSCPI(send, ref retData);
+                len = mainWindow.SendSCPI(send, ref error);
                 mainWindow.DisplayLog(send);
                 if (len <= 0)
                 {
-                    mainWindow.DisplayLog(retData);
+                    mainWindow.DisplayLog(error);
                     return;
                 }
 
-                string recvMsg = mainWindow.RecvSCPI(ref retData, 10);
+                string recvMsg = mainWindow.RecvSCPI(ref error, 10);
                 mainWindow.DisplayLog(recvMsg);
                 if (recvMsg.Contains("OK"))
                 {
-                    err += "BLE OK";
+                    uploaded += "BLE OK";
                 }
                 else
                 {
-                    ShowResult(lblResult, err + "\n BLE " + recvMsg, false);
+                    ShowResult(lblResult, uploaded + "\n BLE " + recvMsg, false);
                     return;
                 }
 
             }
 
-            err = err.TrimEnd(new[] { ',', ' ' });
-            ShowResult(lblResult,err, true);
+            uploaded = uploaded.TrimEnd(new[] { ',', ' ' });
+            ShowResult(lblResult,uploaded, true);
 
         }
 
         private void btnDownloadCalData_Click(object sender, RoutedEventArgs e)
         {
             string sendData = string.Empty;
-            string retData = string.Empty;
+            string error = string.Empty;
 
             recvedCalData = string.Empty;
             txtCalData.Text = string.Empty;
@@ -397,15 +397,15 @@ namespace QuameRo.UI
                     break;
             }
 
-            int len = mainWindow.SendSCPI(sendData, ref retData);
+            int len = mainWindow.SendSCPI(sendData, ref error);
             mainWindow.DisplayLog(sendData, true);
             if (len <= 0)
             {
-                mainWindow.DisplayLog(retData, true);
+                mainWindow.DisplayLog(error, true);
                 return;
             }
 
-            string calData = mainWindow.RecvSCPI(ref retData, 10);
+            string calData = mainWindow.RecvSCPI(ref error, 10);
             mainWindow.DisplayLog(calData, true);
             if (calData.Contains("OK"))
             {
