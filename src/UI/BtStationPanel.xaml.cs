@@ -172,52 +172,52 @@ namespace QuameRo.UI
 
         private void BtScanProc(String rssiFilter, String duration)
         {
-            String ret = "";
+            String error = "";
             blink_count = 0;
             blink_timer.Start();
 
             String cmd = "CONF:BT:SCANFILT " + rssiFilter;
-            int nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            int nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 blink_timer.Stop();
                 mainWindow.SetProgress(blink_end, blink_end, false);
                 return;
             }
 
-            String recv = mainWindow.RecvSCPI(ref ret);
+            String recv = mainWindow.RecvSCPI(ref error);
             DisplayLog(recv);
 
             cmd = "CONF:BT:SCANDURA " + duration;
-            nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 blink_timer.Stop();
                 mainWindow.SetProgress(blink_end, blink_end, false);
                 return;
             }
 
-            recv = mainWindow.RecvSCPI(ref ret);
+            recv = mainWindow.RecvSCPI(ref error);
             DisplayLog(recv);
 
             ClearBtDeviceListItem();
 
             cmd = "INIT:BT:SCAN ON";
-            nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 blink_timer.Stop();
                 mainWindow.SetProgress(blink_end, blink_end, false);
                 return;
             }
 
-            recv = mainWindow.RecvSCPI(ref ret);
+            recv = mainWindow.RecvSCPI(ref error);
             char DELIMITER = (char)0x1A;
             recv = recv.Replace(DELIMITER, '\n');
             DisplayLog(recv);
@@ -277,7 +277,7 @@ namespace QuameRo.UI
 
         private void BtConnectProc(int timeout, String bdaddr, String name, String rssi, String type)
         {
-            String ret = "";
+            String error = "";
             String rsp;
 
             EnableButton(btnBTConnect, false);
@@ -294,11 +294,11 @@ namespace QuameRo.UI
             blink_timer.Start();
 
             String cmd = "SET:DEV:ATT 0";
-            int nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            int nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 EnableButton(btnBTConnect, true);
                 blink_timer.Stop();
                 mainWindow.SetProgress(blink_end, blink_end, false);
@@ -306,15 +306,15 @@ namespace QuameRo.UI
                 return;
             }
 
-            rsp = mainWindow.RecvSCPI(ref ret);
+            rsp = mainWindow.RecvSCPI(ref error);
             DisplayLog(rsp);
 
             cmd = "INIT:BT:CONN " + bdaddr;
-            nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 EnableButton(btnBTConnect, true);
                 blink_timer.Stop();
                 mainWindow.SetProgress(blink_end, blink_end, false);
@@ -322,12 +322,12 @@ namespace QuameRo.UI
                 return;
             }
 
-            rsp = mainWindow.RecvSCPI(ref ret);
+            rsp = mainWindow.RecvSCPI(ref error);
             if (rsp == "")
             {
                 // If there is no rsp, wait for a while and get response again.
                 System.Threading.Thread.Sleep(500);
-                rsp = mainWindow.RecvSCPI(ref ret);
+                rsp = mainWindow.RecvSCPI(ref error);
             }
             DisplayLog(rsp);
 
@@ -342,11 +342,11 @@ namespace QuameRo.UI
                 if (!type.Contains("LE"))
                 {
                     cmd = "READ:BT:RSSI " + bdaddr;
-                    nRtn = mainWindow.SendSCPI(cmd, ref ret);
+                    nRtn = mainWindow.SendSCPI(cmd, ref error);
                     DisplayLog(cmd);
                     if (nRtn <= 0)
                     {
-                        DisplayLog(ret);
+                        DisplayLog(error);
                         EnableButton(btnBTDisconnect, true);
                         blink_timer.Stop();
                         mainWindow.SetProgress(blink_end, blink_end, false);
@@ -354,7 +354,7 @@ namespace QuameRo.UI
                         return;
                     }
 
-                    rsp = mainWindow.RecvSCPI(ref ret);
+                    rsp = mainWindow.RecvSCPI(ref error);
                     DisplayLog(rsp);
 
                     if (!rsp.Contains("ERR"))
@@ -390,18 +390,18 @@ namespace QuameRo.UI
 
         public void Disconnect()
         {
-            String ret = "";
+            String error = "";
 
             String cmd = "INIT:BT:DISC " + connectedBTDevice;
-            int nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            int nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 return;
             }
 
-            String rsp = mainWindow.RecvSCPI(ref ret);
+            String rsp = mainWindow.RecvSCPI(ref error);
             DisplayLog(rsp);
 
             mainWindow.SetCurrentRunningModule(ELTENIA100A_MODULE.None);

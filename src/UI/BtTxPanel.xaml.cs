@@ -157,7 +157,7 @@ namespace QuameRo.UI
 
         private void BtTxStartProc(int channel, String bdaddr, String type, String power)
         {
-            String ret = "";
+            String error = "";
             String rsp = "";
             String cmd = "";
 
@@ -167,16 +167,16 @@ namespace QuameRo.UI
             //CONF:BT:CHAN 10
             //OK
             cmd = String.Format("CONF:BT:CHAN {0}", channel);
-            int nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            int nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 EnableButton(BtnBtTxStart, true);
                 return;
             }
 
-            rsp = mainWindow.RecvSCPI(ref ret);
+            rsp = mainWindow.RecvSCPI(ref error);
             DisplayLog(rsp);
             if (rsp.Contains("ERR"))
             {
@@ -188,16 +188,16 @@ namespace QuameRo.UI
             //CONF:BT:ADDR 00:00:00:00:00:55
             //OK
             cmd = "CONF:BT:ADDR " + bdaddr;
-            nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 EnableButton(BtnBtTxStart, true);
                 return;
             }
 
-            rsp = mainWindow.RecvSCPI(ref ret);
+            rsp = mainWindow.RecvSCPI(ref error);
             DisplayLog(rsp);
             if (rsp.Contains("ERR"))
             {
@@ -209,15 +209,15 @@ namespace QuameRo.UI
             //CONF:BT:TYPE DH5
             //OK
             cmd = "CONF:BT:TYPE " + type;
-            nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 EnableButton(BtnBtTxStart, true);
                 return;
             }
-            rsp = mainWindow.RecvSCPI(ref ret);
+            rsp = mainWindow.RecvSCPI(ref error);
             DisplayLog(rsp);
             if (rsp.Contains("ERR"))
             {
@@ -229,15 +229,15 @@ namespace QuameRo.UI
             //CONF:BT:POW -20
             //OK
             cmd = "CONF:BT:POW " + power;
-            nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 EnableButton(BtnBtTxStart, true);
                 return;
             }
-            rsp = mainWindow.RecvSCPI(ref ret);
+            rsp = mainWindow.RecvSCPI(ref error);
             DisplayLog(rsp);
             if (rsp.Contains("ERR"))
             {
@@ -249,15 +249,15 @@ namespace QuameRo.UI
             //INIT:BT:TX ON
             //OK
             cmd = "INIT:BT:TX ON";
-            nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 EnableButton(BtnBtTxStart, true);
                 return;
             }
-            rsp = mainWindow.RecvSCPI(ref ret);
+            rsp = mainWindow.RecvSCPI(ref error);
             DisplayLog(rsp);
 
             if (rsp.Contains("ERR"))
@@ -277,7 +277,7 @@ namespace QuameRo.UI
             }
             else
             {
-                ShowResult(lblResult, rsp == "" ? ret : rsp, false);
+                ShowResult(lblResult, rsp == "" ? error : rsp, false);
                 EnableButton(BtnBtTxStart, true);
             }
         }
@@ -291,18 +291,18 @@ namespace QuameRo.UI
 
         public void BtTxStop()
         {
-            String ret = "";
+            String error = "";
 
             String cmd = "INIT:BT:TX OFF";
-            int nRtn = mainWindow.SendSCPI(cmd, ref ret);
+            int nRtn = mainWindow.SendSCPI(cmd, ref error);
             DisplayLog(cmd);
             if (nRtn <= 0)
             {
-                DisplayLog(ret);
+                DisplayLog(error);
                 return;
             }
 
-            String rsp = mainWindow.RecvSCPI(ref ret);
+            String rsp = mainWindow.RecvSCPI(ref error);
             DisplayLog(rsp);
             if (rsp.Contains("ERR"))
             {

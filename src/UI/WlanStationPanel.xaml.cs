@@ -184,21 +184,21 @@ namespace QuameRo.UI
             EnableButton(btnSetTxPower, false);
             EnableButton(btnStaPingTest, false);
 
-            string recv_msg = "";
+            string error = "";
 
             string msg = "INIT:WLAN:SCAN ON";
-            int nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            int nSendLen = mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
             if (nSendLen <= 0)
             {
-                DisplayLog(recv_msg);
+                DisplayLog(error);
                 EnableButton(BtnScan, true);
                 EnableButton(BtnConnectToAP, true);
                 EnableButton(btnSetTxPower, true);
                 EnableButton(btnStaPingTest, true);
                 return;
             }
-            string buf = mainWindow.RecvSCPI(ref recv_msg, 10);
+            string buf = mainWindow.RecvSCPI(ref error, 10);
             buf = buf.Replace((char)26, '\n');
             DisplayLog(buf);
 
@@ -274,7 +274,7 @@ namespace QuameRo.UI
 
         private void btnSetTxPower_Click(object sender, RoutedEventArgs e)
         {
-            string recv_msg = "";
+            string error = "";
             string msg;
             string recv;
 
@@ -282,14 +282,14 @@ namespace QuameRo.UI
                 return;
 
             msg = "CONF:WLAN:POW " + txtStaTxPower.Text;
-            int nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            int nSendLen = mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
             if (nSendLen <= 0)
             {
-                DisplayLog(recv_msg);
+                DisplayLog(error);
                 return;
             }
-            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            recv = mainWindow.RecvSCPI(ref error, 10);
             DisplayLog(recv);
         }
 
@@ -324,14 +324,14 @@ namespace QuameRo.UI
 
             string msg = "";
             string recv = "";
-            string recv_msg = "";
+            string error = "";
 
             msg = "SET:DEV:ATT 0";
-            int nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            int nSendLen = mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
             if (nSendLen <= 0)
             {
-                DisplayLog(recv_msg);
+                DisplayLog(error);
                 EnableButton(BtnConnectToAP, true);
                 EnableButton(btnSetTxPower, true);
                 EnableButton(btnStaPingTest, true);
@@ -340,32 +340,32 @@ namespace QuameRo.UI
                 mainWindow.SetProgress(blink_end, blink_end, false);
                 return;
             }
-            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            recv = mainWindow.RecvSCPI(ref error, 10);
             DisplayLog(recv);
 
             if (pw != "")
             {
                 msg = "CONF:WLAN:PW " + pw;
-                mainWindow.SendSCPI(msg, ref recv_msg);
+                mainWindow.SendSCPI(msg, ref error);
                 DisplayLog("CONF:WLAN:PW ********");
-                recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+                recv = mainWindow.RecvSCPI(ref error, 10);
                 DisplayLog(recv);
             }
             msg = "CONF:WLAN:SSID " + ssid;
-            mainWindow.SendSCPI(msg, ref recv_msg);
+            mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
-            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            recv = mainWindow.RecvSCPI(ref error, 10);
             DisplayLog(recv);
 
             msg = "INIT:WLAN:CONN " + ssid;
-            nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            nSendLen = mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
             if (nSendLen <= 0)
             {
-                DisplayLog(recv_msg);
+                DisplayLog(error);
             }
 
-            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            recv = mainWindow.RecvSCPI(ref error, 10);
             DisplayLog(recv);
 
             if (recv.IndexOf("OK") >= 0)
@@ -375,16 +375,16 @@ namespace QuameRo.UI
                 string my_ip = recv.IndexOf("ip") >= 0 ? recv.Substring(recv.IndexOf("ip")).Replace("\n", "") : "";
                 for (int i = 0; i < 5; i++)
                 {
-                    recv_msg = "";
+                    error = "";
                     msg = "READ:WLAN:STAT?";
-                    nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+                    nSendLen = mainWindow.SendSCPI(msg, ref error);
                     DisplayLog(msg);
                     if (nSendLen <= 0)
                     {
-                        DisplayLog(recv_msg);
+                        DisplayLog(error);
                     }
 
-                    recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+                    recv = mainWindow.RecvSCPI(ref error, 10);
                     DisplayLog(recv);
                     if ((pos = recv.IndexOf("OK")) >= 0)
                         break;
@@ -396,9 +396,9 @@ namespace QuameRo.UI
                     string status = tmp[2];
                 }
                 msg = "READ:WLAN:LINK?";
-                mainWindow.SendSCPI(msg, ref recv_msg);
+                mainWindow.SendSCPI(msg, ref error);
                 DisplayLog(msg);
-                recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+                recv = mainWindow.RecvSCPI(ref error, 10);
                 recv = recv.Replace((char)26, '\n');
                 DisplayLog(recv);
                 var lines = recv.Split('\n');
@@ -446,15 +446,15 @@ namespace QuameRo.UI
         {
             String msg = "";
             String recv = "";
-            String recv_msg = "";
+            String error = "";
             msg = "INIT:WLAN:DISC";
-            int nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            int nSendLen = mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
             if (nSendLen <= 0)
             {
-                DisplayLog(recv_msg);
+                DisplayLog(error);
             }
-            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            recv = mainWindow.RecvSCPI(ref error, 10);
             DisplayLog(recv);
 
             mainWindow.SetCurrentRunningModule(ELTENIA100A_MODULE.None);
@@ -466,7 +466,7 @@ namespace QuameRo.UI
 
         private void BtnStaPingTest_Click(object sender, RoutedEventArgs e)
         {
-            string recv_msg = "";
+            string error = "";
             string msg;
             string recv;
             string ip_addr = txtStaPingAddr.Text;
@@ -480,47 +480,47 @@ namespace QuameRo.UI
             txtStaPingResult.Text = string.Empty;
 
             msg = "CONF:WLAN:PCNT " + count;
-            int nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            int nSendLen = mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
             if (nSendLen <= 0)
             {
-                DisplayLog(recv_msg);
+                DisplayLog(error);
                 return;
             }
-            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            recv = mainWindow.RecvSCPI(ref error, 10);
             DisplayLog(recv);
 
             msg = "CONF:WLAN:PWAIT " + timeout;
-            nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            nSendLen = mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
             if (nSendLen <= 0)
             {
-                DisplayLog(recv_msg);
+                DisplayLog(error);
                 return;
             }
-            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            recv = mainWindow.RecvSCPI(ref error, 10);
             DisplayLog(recv);
 
             msg = "CONF:WLAN:PTTL " + ttl;
-            nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            nSendLen = mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
             if (nSendLen <= 0)
             {
-                DisplayLog(recv_msg);
+                DisplayLog(error);
                 return;
             }
-            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            recv = mainWindow.RecvSCPI(ref error, 10);
             DisplayLog(recv);
 
             msg = "INIT:WLAN:PING " + ip_addr;
-            nSendLen = mainWindow.SendSCPI(msg, ref recv_msg);
+            nSendLen = mainWindow.SendSCPI(msg, ref error);
             DisplayLog(msg);
             if (nSendLen <= 0)
             {
-                DisplayLog(recv_msg);
+                DisplayLog(error);
                 return;
             }
-            recv = mainWindow.RecvSCPI(ref recv_msg, 10);
+            recv = mainWindow.RecvSCPI(ref error, 10);
             recv = recv.Replace((char)26, '\n');
             DisplayLog(recv);
 
